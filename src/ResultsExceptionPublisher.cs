@@ -367,11 +367,14 @@ namespace Microsoft.ApplicationBlocks.ExceptionManagement
 				{
 					// When the event log write fails, the failure is republished as a
 					// ResultsInformation. That type takes only the file branch of Publish, so it
-					// does not loop back here. Passing null configSettings makes Publish throw
-					// ArgumentNullException before anything is written.
-					ResultsInformation eventLogDenied = new ResultsInformation(resourceManager.GetString("RES_DEFAULTPUBLISHER_EVENTLOG_DENIED"), e);
+					// does not loop back here. The publisher's own file and event log names are
+					// handed on as configSettings.
+					ResultsInformation eventLogDenied = new ResultsInformation(string.Format(resourceManager.GetString("RES_DEFAULTPUBLISHER_EVENTLOG_DENIED"), this.m_eventLogName), e);
 					new ResultsExceptionPublisher();
-					((IExceptionPublisher)this).Publish(eventLogDenied, null, null);
+					NameValueCollection configSettings = new NameValueCollection();
+					configSettings.Add(ATTRIBUTE_FILE_LOG_NAME, m_fileLogName);
+					configSettings.Add(ATTRIBUTE_EVENT_LOG_NAME, m_eventLogName);
+					((IExceptionPublisher)this).Publish(eventLogDenied, null, configSettings);
 				}
 			}
 		}
