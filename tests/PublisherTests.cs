@@ -34,11 +34,12 @@ namespace Tests
 
 		private static readonly string m_logFolder = Path.Combine(Path.GetTempPath(), "ResultsLogs") + Path.DirectorySeparatorChar;
 		private static readonly string m_datePart = DateTime.Now.ToString("_MMM_dd_yyyy");
+		private static readonly string m_testsLog = m_logFolder + "TestsLog" + m_datePart + ".log";
 
 		private static string PublishAndRead(Exception exception, string header)
 		{
 			ExceptionManager.Publish(exception);
-			string log = File.ReadAllText(m_logFolder + "TestsLog" + m_datePart + ".log");
+			string log = File.ReadAllText(m_testsLog);
 			return log.Substring(log.LastIndexOf(header, StringComparison.Ordinal));
 		}
 
@@ -137,7 +138,7 @@ namespace Tests
 		public void FileLogNameComesFromConfiguration()
 		{
 			Assert.Equal("TestsLog.log", ResultsExceptionPublisher.GetFileLogNameFromConfiguration(false));
-			Assert.Equal(m_logFolder + "TestsLog" + m_datePart + ".log", new ResultsExceptionPublisher().GetLogFileName());
+			Assert.Equal(m_testsLog, new ResultsExceptionPublisher().GetLogFileName());
 		}
 
 		[Fact]
@@ -192,7 +193,7 @@ namespace Tests
 		public void LastLogFileAndLastWriteFailure()
 		{
 			ExceptionManager.Publish(new ResultsInformation("written"));
-			Assert.Equal(m_logFolder + "TestsLog" + m_datePart + ".log", ResultsExceptionPublisher.GetLastUsedLogFileName());
+			Assert.Equal(m_testsLog, ResultsExceptionPublisher.GetLastUsedLogFileName());
 			Assert.Null(ResultsExceptionPublisher.GetLastLogToFileException());
 
 			ResultsExceptionPublisher publisher = new ResultsExceptionPublisher();
