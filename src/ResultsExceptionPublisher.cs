@@ -402,16 +402,23 @@ namespace Microsoft.ApplicationBlocks.ExceptionManagement
 					throw new SecurityException(string.Format(resourceManager.GetString("RES_DEFAULTPUBLISHER_EVENTLOG_DENIED"), this.m_eventLogName), e);
 				}
 
-				//open the two registry keys that will be changed
+				//open the two registry keys that will be changed; a "Sources" list is only written
+				//	where the key has none, so the sources already registered stay.
 				try
 				{
-					RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Services\EventLog\" + this.m_eventLogName);
-					rk.SetValue("Retention", 0);
-					rk.SetValue("Sources", new string[0]);
+					using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Services\EventLog\" + this.m_eventLogName))
+					{
+						rk.SetValue("Retention", 0);
+						if (rk.GetValue("Sources") == null)
+							rk.SetValue("Sources", new string[0]);
+					}
 
-					RegistryKey defEventLog = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Services\EventLog\Application");
-					defEventLog.SetValue("Retention", 0);
-					defEventLog.SetValue("Sources", new string[0]);
+					using (RegistryKey defEventLog = Registry.LocalMachine.CreateSubKey(@"System\CurrentControlSet\Services\EventLog\Application"))
+					{
+						defEventLog.SetValue("Retention", 0);
+						if (defEventLog.GetValue("Sources") == null)
+							defEventLog.SetValue("Sources", new string[0]);
+					}
 				}
 				catch (Exception x)
 				{
