@@ -75,25 +75,23 @@ namespace Microsoft.ApplicationBlocks.ExceptionManagement
 			// The install folder is read from HKCU. If the key or value is missing,
 			// m_currentDirectory stays null, and any registry error is swallowed so the publisher
 			// can still be built.
-			object ClientPath = null;
+			object clientPath = null;
 			RegistryKey rk = Registry.CurrentUser;
-			string subKey = FENTENIA_REG_KEY;
-			string value = CLIENT_PATH;
-			RegistryKey sk1 = null;
+			RegistryKey clientKey = null;
 			try
 			{
-				sk1 = rk.OpenSubKey(subKey);
+				clientKey = rk.OpenSubKey(FENTENIA_REG_KEY);
 				//if the SubKey doesnt exist, it will return null.
-				if (sk1 != null)
+				if (clientKey != null)
 				{
 					//get the value
 
-					ClientPath = sk1.GetValue(value);
-					if(ClientPath != null)
-						m_currentDirectory = ClientPath.ToString();
+					clientPath = clientKey.GetValue(CLIENT_PATH);
+					if(clientPath != null)
+						m_currentDirectory = clientPath.ToString();
 
 					//close the subkeys
-					sk1.Close();
+					clientKey.Close();
 					rk.Close();
 				}
 			}
