@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Resources;
-using Microsoft.ApplicationBlocks.ExceptionManagement;
 using System.Configuration;
 using System.Text; // For StringBuilder
 
