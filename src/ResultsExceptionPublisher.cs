@@ -367,7 +367,6 @@ namespace Microsoft.ApplicationBlocks.ExceptionManagement
 					// does not loop back here. The publisher's own file and event log names are
 					// handed on as configSettings.
 					ResultsInformation eventLogDenied = new ResultsInformation(string.Format(resourceManager.GetString("RES_DEFAULTPUBLISHER_EVENTLOG_DENIED"), this.m_eventLogName), e);
-					new ResultsExceptionPublisher();
 					NameValueCollection configSettings = new NameValueCollection();
 					configSettings.Add(ATTRIBUTE_FILE_LOG_NAME, m_fileLogName);
 					configSettings.Add(ATTRIBUTE_EVENT_LOG_NAME, m_eventLogName);
